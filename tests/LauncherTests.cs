@@ -1,11 +1,13 @@
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -73,19 +75,31 @@ public class LauncherTests {
         }
     }
 
-    // Main on a thread of its own, as in its own process: the install folder's mutex that it takes
-    // is abandoned when the thread ends. Returns what Dialogs saw.
     internal static List<string> Main(params string[] args) {
-        List<string> texts = null;
-        Thread launcher = new Thread(delegate() { texts = Dialogs(() => Call("Main", new object[] { args })); });
-        launcher.Start();
-        launcher.Join();
-        return texts;
+        return Dialogs(() => Call("Main", new object[] { args }));
     }
 
-    // Runs the action while a timer on this thread closes each message box; returns the messages
-    // and every text that the labels of the launcher's own window showed.
+    // Mono's WinForms posts every async continuation to the thread that made its first control, so
+    // whatever may open a window runs on one thread that lives as long as the tests.
+    private static readonly BlockingCollection<Action> Windows = new BlockingCollection<Action>();
+
+    static LauncherTests() {
+        new Thread(delegate() {
+            foreach (Action work in Windows.GetConsumingEnumerable()) {
+                work();
+            }
+        }) { IsBackground = true }.Start();
+    }
+
+    // Runs the action while a timer closes each message box; returns the messages and every text
+    // that the labels of the launcher's own window showed.
     internal static List<string> Dialogs(Action action, Action onMessage = null) {
+        Task<List<string>> run = new Task<List<string>>(() => Watch(action, onMessage));
+        Windows.Add(run.RunSynchronously);
+        return run.Result;
+    }
+
+    private static List<string> Watch(Action action, Action onMessage) {
         List<string> texts = new List<string>();
         HashSet<object> seen = new HashSet<object>();
         using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 10 }) {
@@ -203,16 +217,15 @@ public class LauncherTests {
 
     [Fact]
     public void ASecondLauncherForTheSameFolderReturnsSilently() {
-        Layout("game", Portable, "0");
-        string name = "Local\\BHT-" + Call("PathKey", Portable);
+        string home = Temp();
+        string game = Layout("game", Install(home), "0");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", home + "/.local/share");
+        string name = "Local\\BHT-" + Call("PathKey", game);
         using (ManualResetEvent held = new ManualResetEvent(false))
         using (ManualResetEvent done = new ManualResetEvent(false)) {
             Thread holder = new Thread(delegate() {
                 using (Mutex mutex = new Mutex(false, name)) {
-                    try {
-                        mutex.WaitOne();
-                    } catch (AbandonedMutexException) {
-                    }
+                    mutex.WaitOne();
                     held.Set();
                     done.WaitOne();
                     mutex.ReleaseMutex();
@@ -220,21 +233,21 @@ public class LauncherTests {
             });
             holder.Start();
             held.WaitOne();
-            Assert.Empty(Main("--portable"));
-            Assert.False(File.Exists(Path.Combine(Portable, "engine.log")));
+            Assert.Empty(Main());
+            Assert.False(File.Exists(Path.Combine(game, "engine.log")));
             done.Set();
             holder.Join();
         }
-        Assert.Empty(Main("--portable"));
-        Assert.Single(Lines(Portable, "engine.log"));
+        Assert.Empty(Main());
+        Assert.Single(Lines(game, "engine.log"));
     }
 
     [Fact]
     public void DownloadsAreCutOffAtTheirMaximum() {
         MemoryStream output = new MemoryStream();
-        Assert.Equal(70000L, Call("CopyWithLimit", new MemoryStream(new byte[70000]), output, 70000, 70000L, null));
+        Assert.Equal(65536L, Call("CopyWithLimit", new MemoryStream(new byte[65536]), output, 65536, 65536L, null));
         output = new MemoryStream();
-        Assert.Throws<InvalidDataException>(() => Call("CopyWithLimit", new MemoryStream(new byte[70000]), output, 65536, 65536L, null));
+        Assert.Throws<InvalidDataException>(() => Call("CopyWithLimit", new MemoryStream(new byte[65537]), output, 65536, 65536L, null));
         Assert.Equal(65536, output.Length);
     }
 }
