@@ -47,7 +47,8 @@ public class LauncherTests {
         return Run("mono", Path.Combine(Bin, "Launcher.exe") + " " + arguments, home);
     }
 
-    // A fresh game folder with the stand-in engine and, when given, a game.pck of that text.
+    // A fresh folder laid out by stubs/layout.sh (game or server) and, when given, a game.pck of
+    // that text.
     internal static string Layout(string kind, string folder, string pack = null) {
         if (Directory.Exists(folder)) {
             Directory.Delete(folder, true);
@@ -81,11 +82,11 @@ public class LauncherTests {
 
     // Mono's WinForms posts every async continuation to the thread that made its first control, so
     // whatever may open a window runs on one thread that lives as long as the tests.
-    private static readonly BlockingCollection<Action> Windows = new BlockingCollection<Action>();
+    private static readonly BlockingCollection<Action> WindowWork = new BlockingCollection<Action>();
 
     static LauncherTests() {
         new Thread(delegate() {
-            foreach (Action work in Windows.GetConsumingEnumerable()) {
+            foreach (Action work in WindowWork.GetConsumingEnumerable()) {
                 work();
             }
         }) { IsBackground = true }.Start();
@@ -95,7 +96,7 @@ public class LauncherTests {
     // that the labels of the launcher's own window showed.
     internal static List<string> Dialogs(Action action, Action onMessage = null) {
         Task<List<string>> run = new Task<List<string>>(() => Watch(action, onMessage));
-        Windows.Add(run.RunSynchronously);
+        WindowWork.Add(run.RunSynchronously);
         return run.Result;
     }
 
