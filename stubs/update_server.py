@@ -26,14 +26,15 @@ class Game(BaseHTTPRequestHandler):
     def do_GET(self):
         path, _, query = self.path.partition("?")
         package = os.path.join(FOLDER, "game.pck")
+        archive = os.path.join(FOLDER, path[len("/sunbreak/"):])
         if path == "/sunbreak/version.json" and os.path.isfile(package):
             data = open(package, "rb").read()
             manifest = {"build": BUILD, "windows_package_size": len(data), "windows_package_sha256": hashlib.sha256(data).hexdigest()}
             self.send(json.dumps(manifest).encode())
         elif path == "/sunbreak/game.pck" and query == "build=%d" % BUILD and os.path.isfile(package):
             self.send(open(package, "rb").read())
-        elif path.startswith("/sunbreak/") and path.endswith(".zip") and os.path.isfile(os.path.join(FOLDER, path[10:])):
-            self.send(open(os.path.join(FOLDER, path[10:]), "rb").read())
+        elif path.startswith("/sunbreak/") and path.endswith(".zip") and os.path.isfile(archive):
+            self.send(open(archive, "rb").read())
         else:
             self.send_error(404)
 
