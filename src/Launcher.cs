@@ -40,21 +40,21 @@ internal static class Launcher {
         Application.SetCompatibleTextRenderingDefault(false);
         bool sandbox = Array.IndexOf(args, "--sandbox") >= 0;
         bool portable = Array.IndexOf(args, "--portable") >= 0;
-        string sourceDirectory = portable ? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "game") : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BehindTheTrenches", "game");
+        string installDirectory = portable ? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "game") : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BehindTheTrenches", "game");
         try {
             int captureFrames;
             string capturePath = ReadCapturePath(args, out captureFrames);
             // One launcher per install directory per session; a second launcher for the same
             // directory returns silently.
-            using (Mutex gameLock = new Mutex(false, "Local\\BHT-" + PathKey(sourceDirectory))) {
+            using (Mutex gameLock = new Mutex(false, "Local\\BHT-" + PathKey(installDirectory))) {
                 try {
                     if (!gameLock.WaitOne(0)) {
                         return;
                     }
                 } catch (AbandonedMutexException) {
                 }
-                string engine = Path.Combine(sourceDirectory, "engine.exe");
-                string package = Path.Combine(sourceDirectory, "game.pck");
+                string engine = Path.Combine(installDirectory, "engine.exe");
+                string package = Path.Combine(installDirectory, "game.pck");
                 // A size mismatch means the engine belongs to another runtime release and is
                 // downloaded again.
                 bool needsEngine = !File.Exists(engine) || new FileInfo(engine).Length != RuntimeRelease.EngineSize;
@@ -62,7 +62,7 @@ internal static class Launcher {
                     if (portable) {
                         throw new FileNotFoundException("В папке локальной сборки не найден движок или пакет игры.");
                     }
-                    Directory.CreateDirectory(sourceDirectory);
+                    Directory.CreateDirectory(installDirectory);
                     if (!DownloadInstallation(engine, package, needsEngine)) {
                         return;
                     }
