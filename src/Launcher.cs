@@ -235,8 +235,8 @@ internal static class Launcher {
             using (FileStream output = File.Create(archive)) {
                 CopyDownload(RuntimeRelease.ArchiveUrl, output, MaxRuntimeArchiveBytes, progress);
             }
-            using (ZipArchive package = ZipFile.OpenRead(archive)) {
-                ZipArchiveEntry entry = package.GetEntry("game/engine.exe");
+            using (ZipArchive zip = ZipFile.OpenRead(archive)) {
+                ZipArchiveEntry entry = zip.GetEntry("game/engine.exe");
                 // The entry's declared length is checked first; the copy below caps the bytes
                 // actually extracted at the same size.
                 if (entry == null || entry.Length != RuntimeRelease.EngineSize) {
